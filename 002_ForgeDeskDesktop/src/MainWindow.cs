@@ -51,16 +51,18 @@ namespace ForgeDeskDesktop {
       BackColor = Color.FromArgb(18, 23, 30);
       AutoScaleMode = AutoScaleMode.Dpi;
       remoteBackgroundEnabled = File.Exists(Program.RemoteEnabledPath);
-      hideWhenReady = startInBackground;
+      hideWhenReady = startInBackground && remoteBackgroundEnabled;
 
-      trayMenu = new ContextMenuStrip();
-      trayMenu.Items.Add("Open ForgeDesk", null, delegate(object sender, EventArgs e) { FocusWindow(); });
-      trayMenu.Items.Add(new ToolStripSeparator());
-      trayMenu.Items.Add("Quit ForgeDesk", null, delegate(object sender, EventArgs e) { QuitWorkspace(); });
-      trayIcon = new NotifyIcon();
-      trayIcon.Icon = Icon; trayIcon.Text = "ForgeDesk";
-      trayIcon.ContextMenuStrip = trayMenu; trayIcon.Visible = true;
-      trayIcon.DoubleClick += delegate(object sender, EventArgs e) { FocusWindow(); };
+      if (remoteBackgroundEnabled) {
+        trayMenu = new ContextMenuStrip();
+        trayMenu.Items.Add("Open ForgeDesk", null, delegate(object sender, EventArgs e) { FocusWindow(); });
+        trayMenu.Items.Add(new ToolStripSeparator());
+        trayMenu.Items.Add("Quit ForgeDesk", null, delegate(object sender, EventArgs e) { QuitWorkspace(); });
+        trayIcon = new NotifyIcon();
+        trayIcon.Icon = Icon; trayIcon.Text = "ForgeDesk";
+        trayIcon.ContextMenuStrip = trayMenu; trayIcon.Visible = true;
+        trayIcon.DoubleClick += delegate(object sender, EventArgs e) { FocusWindow(); };
+      }
       // A background start keeps the form invisible but still shows it, so Shown fires and the
       // workspace starts. NavigationCompleted then hides it properly.
       if (hideWhenReady) { ShowInTaskbar = false; Opacity = 0; }
