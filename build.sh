@@ -9,6 +9,6 @@ if ! dpkg -s $packages > /dev/null 2>&1; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y $packages
 fi
 command -v pwsh > /dev/null || [ -x "$HOME/.dotnet/tools/pwsh" ] || dotnet tool install --global PowerShell --version 7.6.10
-for part in 002_ForgeDeskDesktop 003_ForgeDeskAdministrator 001_part 004_part 005_part; do
+for part in ForgeDeskDesktop ForgeDeskAdministrator Check RemoteLifecycleTests JobTests; do
   dotnet build "$part" -nologo -v q
 done

@@ -5,9 +5,9 @@
 # stand-in, on the current display or, when there is none, under Xvfb.
 set -euo pipefail
 cd "$(dirname "$0")"
-desktop=002_ForgeDeskDesktop/bin/Debug/net48/ForgeDeskDesktop.exe
-administrator=003_ForgeDeskAdministrator/bin/Debug/net48/ForgeDeskAdministrator.exe
-if [ ! -f "$desktop" ] || [ ! -f "$administrator" ] || [ -n "$(find 00*/src stubs -newer "$desktop" -type f)" ]; then
+desktop=ForgeDeskDesktop/bin/Debug/net48/ForgeDeskDesktop.exe
+administrator=ForgeDeskAdministrator/bin/Debug/net48/ForgeDeskAdministrator.exe
+if [ ! -f "$desktop" ] || [ ! -f "$administrator" ] || [ -n "$(find */*.cs stubs -newer "$desktop" -type f)" ]; then
   bash build.sh > /dev/null
 fi
 if [ "${1:-}" = administrator ]; then

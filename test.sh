@@ -6,21 +6,21 @@ set -uo pipefail
 cd "$(dirname "$0")"
 bash build.sh || exit 1
 top=$PWD bin=bin/Debug/net48
-desktop=$top/002_ForgeDeskDesktop/$bin/ForgeDeskDesktop.exe
+desktop=$top/ForgeDeskDesktop/$bin/ForgeDeskDesktop.exe
 passed=0 failed=0
 run() { timeout 300 xvfb-run -a -s "-screen 0 1920x1080x24" mono "$@"; }
 verdict() {
   if [ "$1" = 0 ]; then passed=$((passed + 1)); echo "PASS $2"; else failed=$((failed + 1)); echo "FAIL $2"; fi
 }
 cd stubs
-check=$top/001_part/$bin/verdict.txt remote=$top/004_part/$bin
+check=$top/Check/$bin/verdict.txt remote=$top/RemoteLifecycleTests/$bin
 rm -f "$check" "$remote/result.txt" "$remote/app/scripts/stopped.txt"
-run "$top/001_part/$bin/Check.exe" "$desktop" "$check"
+run "$top/Check/$bin/Check.exe" "$desktop" "$check"
 verdict $? "Check: $(cat "$check" 2> /dev/null)"
 run "$remote/RemoteLifecycleTests.exe" "$desktop"
 verdict $? "RemoteLifecycleTests: $(cat "$remote/result.txt" 2> /dev/null)"
 for test in workspace failure preferences address-rules administrator; do
-  output=$(run "$top/005_part/$bin/JobTests.exe" "$desktop" "$top/003_ForgeDeskAdministrator/$bin/ForgeDeskAdministrator.exe" "$test")
+  output=$(run "$top/JobTests/$bin/JobTests.exe" "$desktop" "$top/ForgeDeskAdministrator/$bin/ForgeDeskAdministrator.exe" "$test")
   verdict $? "JobTests $test: $output"
 done
 echo "$passed passed, $failed failed"
