@@ -27,8 +27,8 @@ namespace ForgeDeskAdministrator {
                     if (!ConstantEqual(Text(request, "session"), session)) throw new UnauthorizedAccessException("The administrator session does not match.");
                     if (request.ContainsKey("cancel")) { if (running.TryGetValue(Text(request, "cancel"), out var target)) target.Cancel(); continue; }
                     if (command == null) throw new ArgumentException("The request has no command.");
-                    var runner = new NativeCommand(); var commandId = id; running[commandId] = runner;
-                    commands.Add(Task.Run(() => { try { write(runner.Run(command, identity)); } catch (Exception error) { write(new { id = commandId, error = error.Message }); } finally { running.TryRemove(commandId, out _); runner.Dispose(); } }));
+                    var runner = new NativeCommand(); running[id] = runner;
+                    commands.Add(Task.Run(() => { try { write(runner.Run(command, identity)); } catch (Exception error) { write(new { id, error = error.Message }); } finally { running.TryRemove(id, out _); runner.Dispose(); } }));
                 } catch (Exception error) { write(new { id, error = error.Message }); }
             }
             Task.WaitAll(commands.ToArray());
