@@ -401,7 +401,7 @@ namespace ForgeDeskDesktop {
           if (values[4] == "maximized") WindowState = FormWindowState.Maximized;
         }
         double zoom;
-        if (double.TryParse(values[5], System.Globalization.NumberStyles.Float,
+        if (double.TryParse(values[5], NumberStyles.Float,
           CultureInfo.InvariantCulture, out zoom) && zoom >= 0.25 && zoom <= 5) savedZoom = zoom;
       } catch (Exception error) {
         // A missing file is the normal first run and is not logged. A parse error resets the

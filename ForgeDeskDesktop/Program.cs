@@ -56,7 +56,7 @@ namespace ForgeDeskDesktop {
       if (!Uri.TryCreate(uri, UriKind.Absolute, out address) ||
         (address.Scheme != Uri.UriSchemeHttp && address.Scheme != Uri.UriSchemeHttps)) return;
       try { using (Process.Start(new ProcessStartInfo(address.AbsoluteUri) { UseShellExecute = true })) { } }
-      catch (Exception error) { Program.Log("Could not open " + address.AbsoluteUri + " in the browser: " + error.Message); }
+      catch (Exception error) { Log("Could not open " + address.AbsoluteUri + " in the browser: " + error.Message); }
     }
   }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -46,7 +45,7 @@ internal static class JobTests {
   private static Form Window(bool remote, bool background) {
     if (remote) File.WriteAllText(Path.Combine(data, "remote-enabled"), "enabled");
     else File.Delete(Path.Combine(data, "remote-enabled"));
-    return (Form)Activator.CreateInstance(windowType, Instance, null, new object[] { background }, (CultureInfo)null);
+    return (Form)Activator.CreateInstance(windowType, Instance, null, new object[] { background }, null);
   }
 
   // Jobs 1, 3, 4, 5, 7 and 9: a background start with remote access loads the page hidden in the tray;

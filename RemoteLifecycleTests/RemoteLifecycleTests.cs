@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Diagnostics;
 using System.Drawing;
-using System.Globalization;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -28,7 +27,7 @@ internal static class RemoteLifecycleTests {
     // The flag file has to exist before the constructor runs, because that is when remote mode is
     // chosen.
     if (remote) File.WriteAllText(flag, "enabled"); else File.Delete(flag);
-    Form window = (Form)Activator.CreateInstance(windowType, Instance, null, new object[] { background }, (CultureInfo)null);
+    Form window = (Form)Activator.CreateInstance(windowType, Instance, null, new object[] { background }, null);
     EventHandlerList events = (EventHandlerList)typeof(Component).GetProperty("Events", Instance).GetValue(window, null);
     // Shown handlers are removed so that Show() below does not run the window's own startup work.
     // The event keys are found by name because they are private static fields of Form.
