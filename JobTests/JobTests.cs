@@ -48,8 +48,8 @@ internal static class JobTests {
     return (Form)Activator.CreateInstance(windowType, Instance, null, new object[] { background }, null);
   }
 
-  // Jobs 1, 3, 4, 5, 7 and 9: a background start with remote access loads the page hidden in the tray;
-  // the voice shortcut and a notification bring it forward; Quit ends the server through the service job.
+  // A background start with remote access loads the page hidden in the tray; the voice shortcut and a
+  // notification bring it forward; Quit ends the server through the service job.
   private static void Workspace() {
     Form window = Window(true, true);
     try {
@@ -80,8 +80,8 @@ internal static class JobTests {
     } finally { window.Dispose(); }
   }
 
-  // Job 2: a missing start script and a page that stops answering both show the failure screen; Try
-  // again starts the workspace again.
+  // A missing start script and a page that stops answering both show the failure screen; Try again
+  // starts the workspace again.
   private static void Failure() {
     string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "app", "scripts", "Start-ForgeDeskBackend.ps1");
     File.Move(script, script + ".away");
@@ -107,7 +107,7 @@ internal static class JobTests {
     } finally { window.Dispose(); }
   }
 
-  // Job 6: preferences are saved at close and restored at the next start; bad values give the defaults.
+  // Preferences are saved at close and restored at the next start; bad values give the defaults.
   private static void Preferences() {
     string ini = Path.Combine(data, "desktop-window.ini");
     File.WriteAllText(ini, "100,80,1000,700,normal,1.5");
@@ -131,7 +131,7 @@ internal static class JobTests {
     Assert(Log().Contains("Window preferences were reset"), "Unreadable preferences must be logged.");
   }
 
-  // Job 8: only the home origin is home; frames may load only local http and https servers.
+  // Only the home origin is home; frames may load only local http and https servers.
   private static void AddressRules() {
     foreach (string uri in new string[] { Home, Home + "?thread=7" })
       Assert((bool)Call(program, "IsHome", uri), uri + " must be home.");
@@ -143,7 +143,7 @@ internal static class JobTests {
       Assert(!(bool)Call(program, "IsPreview", uri), uri + " must not be a preview.");
   }
 
-  // Jobs 11 to 13: the helper refuses a wrong session and answers each refused command with one line.
+  // The helper refuses a wrong session and answers each refused command with one line.
   private static void Administrator(string helperPath) {
     using (Process helper = Process.Start(new ProcessStartInfo(helperPath) {
       UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true })) {
